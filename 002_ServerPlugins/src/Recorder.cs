@@ -237,7 +237,7 @@ namespace ServerPlugins
             catch (Exception)
             {
                 DeputyServer.Instance._outputs -= new OutputEventHandler(OnOutputEvent);
-                Close();
+                Sessions.CloseSession(ID);
                 bExitAfterOut = true;
             }
             if (bExitAfterOut == true)
