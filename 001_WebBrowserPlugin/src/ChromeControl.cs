@@ -98,7 +98,7 @@ namespace WebBrowserPlugin
                     int tabId = (int)(tabIds[0]);
 
                     int windowId = mainClient.GetWindowId(tabId);
-                    mainClient.SetWindowFocused(windowId);
+                    mainClient.SetWindowFocused(windowId, true);
                     mainClient.ActiveTab(tabId);
                     return true;
                 }
@@ -333,7 +333,7 @@ namespace WebBrowserPlugin
                     // The state is set back to "normal" before focusing, so a minimized window is
                     // restored as well as raised.
                     mainClient.SetWindowState(windowId, "normal");
-                    mainClient.SetWindowFocused(windowId);
+                    mainClient.SetWindowFocused(windowId, true);
                     return;
                 }
                 else
@@ -1149,7 +1149,7 @@ namespace WebBrowserPlugin
                         for (var i = 0; i < 3; i++)
                         {
                             mainClient.ActiveTab(tabId);
-                            mainClient.SetWindowFocused(windowId);
+                            mainClient.SetWindowFocused(windowId, true);
                             Thread.Sleep(250);
                         }
 
@@ -1170,7 +1170,7 @@ namespace WebBrowserPlugin
                         }
 
                         mainClient.ActiveTab(tabId);
-                        mainClient.SetWindowFocused(windowId);
+                        mainClient.SetWindowFocused(windowId, true);
 
                         IntPtr windowHandle = NativeMethods.GetForegroundWindow();
                         // The capture area is taken from the foreground window. If that window is

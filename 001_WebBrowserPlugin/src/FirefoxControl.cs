@@ -310,7 +310,7 @@ namespace WebBrowserPlugin
             {
                 JArray qtResult = null;
                 if (type == "url")
-                    qtResult = mainClient.QueryTab(content);
+                    qtResult = mainClient.QueryTab(content, null);
                 if (type == "title")
                     qtResult = mainClient.QueryTab(null, content);
                 if (qtResult != null && qtResult.Count > 0)

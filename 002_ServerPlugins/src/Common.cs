@@ -1,5 +1,4 @@
 using System.Drawing.Imaging;
-using System.IO;
 using System.Text;
 
 namespace ServerPlugins
@@ -18,24 +17,9 @@ namespace ServerPlugins
             }
         }
 
-        /// <summary>The image format that the file's extension names; PNG when it names none.</summary>
         public static ImageFormat GuessImageFormat(string filename)
         {
-            switch (Path.GetExtension(filename).ToLowerInvariant())
-            {
-                case ".jpg":
-                case ".jpeg":
-                    return ImageFormat.Jpeg;
-                case ".bmp":
-                    return ImageFormat.Bmp;
-                case ".gif":
-                    return ImageFormat.Gif;
-                case ".tif":
-                case ".tiff":
-                    return ImageFormat.Tiff;
-                default:
-                    return ImageFormat.Png;
-            }
+            return ImageFiles.FormatOf(filename);
         }
 
         /// <summary>

@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using WebBrowserPlugin;
+using Xunit;
+
+namespace UIRobot.Tests
+{
+    /// <summary>Runs alone: the tests publish browser ports and set the host's stop flag.</summary>
+    [CollectionDefinition("browser", DisableParallelization = true)]
+    public class BrowserCollection { }
+
+    /// <summary>UIRobotWebBrowser's rules, as the engine calls it, with no browser listening.</summary>
+    [Collection("browser")]
+    public class WebBrowserRulesTests : IDisposable
+    {
+        readonly UIRobotWebBrowser _browser = new UIRobotWebBrowser();
+
+        public WebBrowserRulesTests()
+        {
+            // Both shares name a port on which nothing listens.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            foreach (string share in new[] { "eltaren_chrome_port", "eltaren_firefox_port" })
+                File.WriteAllBytes(Path.Combine(Path.GetTempPath(), share), BitConverter.GetBytes(port));
+        }
+
+        public void Dispose()
+        {
+            NativeMethods.StopRequested = false;
+        }
+
+        [Fact]
+        public void UnsupportedTypesAndUnknownHandlesFailUnlessToldToContinue()
+        {
+            Assert.Equal("Unsupported parameter", Assert.Throws<Exception>(() => _browser.Bind("", "opera", 100)).Message);
+            Assert.Equal("Unknown Exception", Assert.Throws<Exception>(() => _browser.GetTitle("no-such-handle")).Message);
+            // A call that returns nothing passes over an unknown handle.
+            _browser.Close("no-such-handle");
+
+            const string goOn = "{\"bContinueOnError\":true}";
+            Assert.Null(_browser.Bind("", "opera", 100, goOn));
+            Assert.Null(_browser.GetTitle("no-such-handle", goOn));
+        }
+
+        [Fact]
+        public void ANegativeDelayFailsEvenWhenToldToContinue()
+        {
+            var e = Assert.Throws<Exception>(() => _browser.GetURL("no-such-handle", "{\"bContinueOnError\":true,\"iDelayAfter\":-1}"));
+            Assert.Equal("Delay Time is minus", e.Message);
+        }
+
+        [Fact]
+        public void APluginThatDoesNotListenIsNotActive()
+        {
+            Assert.Equal("Chrome plugin is not active", Assert.Throws<Exception>(() => _browser.Bind("", "Chrome", 100)).Message);
+            Assert.Equal("Firefox plugin is not active", Assert.Throws<Exception>(() => _browser.BindBrowser("FIREFOX", 100)).Message);
+        }
+
+        [Fact]
+        public void TheDelayComesBeforeTheCallAndAStopEndsIt()
+        {
+            var watch = Stopwatch.StartNew();
+            Assert.Null(_browser.Bind("", "chrome", 100, "{\"bContinueOnError\":true,\"iDelayBefore\":600}"));
+            Assert.InRange(watch.ElapsedMilliseconds, 600, 5000);
+
+            NativeMethods.StopRequested = true;
+            watch.Restart();
+            Assert.Null(_browser.Bind("", "chrome", 100, "{\"bContinueOnError\":true,\"iDelayBefore\":20000}"));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+        }
+    }
+}
