@@ -8,7 +8,7 @@ runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)
 out=tests/UIRobot.Tests/bin/Debug/net48
 rc=0
 rm -f "$out/results.xml"
-xvfb-run -a mono "$runner/xunit.console.exe" "$out/UIRobot.Tests.dll" -noshadow -xml "$out/results.xml" "$@" || rc=$?
+timeout 1800 xvfb-run -a mono "$runner/xunit.console.exe" "$out/UIRobot.Tests.dll" -noshadow -xml "$out/results.xml" "$@" || rc=$?
 [ -f "$out/results.xml" ] || { echo "the runner wrote no results"; exit 1; }
 total=$(grep -o 'total="[0-9]*"' "$out/results.xml" | head -1 | grep -o '[0-9]*')
 failed=$(grep -o 'failed="[0-9]*"' "$out/results.xml" | head -1 | grep -o '[0-9]*')

@@ -91,7 +91,7 @@ namespace WebBrowserPlugin
             {
                 try
                 {
-                    using (var share = MemoryMappedFile.CreateFromFile(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), null, 0, MemoryMappedFileAccess.Read, HandleInheritability.None, false))
+                    using (var share = MemoryMappedFile.CreateFromFile(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), null, 4, MemoryMappedFileAccess.Read, HandleInheritability.None, false))
                     using (var view = share.CreateViewAccessor(0, 4, MemoryMappedFileAccess.Read))
                         return view.ReadInt32(0);
                 }
