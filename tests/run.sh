@@ -3,8 +3,10 @@
 set -eo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
+[ -d stubs/browser-extension/node_modules ] || (cd stubs/browser-extension && npm ci --no-audit --no-fund)
 dotnet build UIRobot.slnx -nologo -v q
-runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48"
 out=tests/UIRobot.Tests/bin/Debug/net48
 rc=0
 rm -f "$out/results.xml"
