@@ -7,7 +7,7 @@ using System.Text;
 
 namespace WebBrowserPlugin
 {
-    static class NativeMethods
+    public static class NativeMethods
     {
         public enum GetWindowCmds : uint
         {
