@@ -310,13 +310,23 @@ server.on('connection', socket => {
             reply = { retCode: 0, error: String(e) };
         }
         reply.uuid = msg.uuid;
-        socket.send(JSON.stringify(reply));
         if (windows.size === 0) {
             log('the last window closed');
+            releaseShare();
             setTimeout(() => process.exit(0), 100);
         }
+        socket.send(JSON.stringify(reply));
     });
 });
+// On Windows the share goes with the process that holds it, so at exit the share stops naming
+// this browser, unless a later one has taken it over.
+function releaseShare() {
+    try {
+        if (fs.readFileSync(share).readInt32LE(0) === server.address().port) fs.unlinkSync(share);
+    } catch (e) { }
+}
+process.on('exit', releaseShare);
+for (const signal of ['SIGINT', 'SIGTERM', 'SIGHUP']) process.on(signal, () => process.exit(0));
 server.on('listening', () => {
     const port = server.address().port;
     const bytes = Buffer.alloc(4);

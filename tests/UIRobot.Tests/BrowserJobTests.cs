@@ -307,6 +307,11 @@ namespace UIRobot.Tests
             string web = browser.Create(type, _pages.Root + "/b.html", 20000, option);
             Assert.Equal(1, browser.WaitPage(web, "[{\"html\":{\"tagName\":\"P\",\"attrMap\":{},\"index\":1}}]", 10000));
             Assert.Equal("Page B", browser.GetTitle(web));
+            browser.Close(web);
+            // The browser's share stops naming it with its last window, so another Create launches it anew.
+            Assert.EndsWith("plugin is not active", Assert.Throws<Exception>(() => browser.IsRunning(web)).Message);
+            web = browser.Create(type, _pages.Root + "/b.html", 20000, option);
+            Assert.Equal(1, browser.WaitPage(web, "[{\"html\":{\"tagName\":\"P\",\"attrMap\":{},\"index\":1}}]", 10000));
 
             int port = BitConverter.ToInt32(File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "eltaren_" + type + "_port")), 0);
             browser.Close(web);
