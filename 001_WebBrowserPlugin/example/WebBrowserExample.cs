@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -44,6 +45,11 @@ namespace WebBrowserExample
                     Console.WriteLine("error: " + e.InnerException.Message);
                 }
             }
+            // At exit Mono may close the console's streams before the browser clients' finalizers
+            // log as they close their sockets: what is written once the input has ended goes nowhere.
+            Console.Out.Flush();
+            Console.SetOut(TextWriter.Null);
+            Console.SetError(TextWriter.Null);
         }
 
         /// <summary>

@@ -38,6 +38,11 @@ namespace ServerPlugins
                 }
             }
             DeputyServer.Instance.OnStop();
+            // At exit Mono may close the console's streams before DeputyServer's finalizer logs:
+            // what is written once the input has ended goes nowhere.
+            Console.Out.Flush();
+            Console.SetOut(System.IO.TextWriter.Null);
+            Console.SetError(System.IO.TextWriter.Null);
             return 0;
         }
 
