@@ -16,7 +16,8 @@ namespace ServerPlugins
 
     /// <summary>
     /// The "Method" names of the /Recorder protocol. 0 names no command, and Recorder takes it as
-    /// stop. AutoRecord streams every click (command 1), StepRecordText waits for highlighted text
+    /// stop. AutoRecord streams every click, right click and key (command 1, which
+    /// CONTEXTMENUOPENING and KEYDOWN also name), StepRecordText waits for highlighted text
     /// (UIR_MSG_RECORD_STOP) and StepRecordScreenRect records a dragged screen rectangle (1537).
     /// </summary>
     enum RecordCommands
@@ -31,8 +32,8 @@ namespace ServerPlugins
         PRINT_RECT = 8,
         PRINT_TEXT = 9,
         SELECT_TEXT = 10,
-        CONTEXTMENUOPENING = 0x7B,
-        KEYDOWN = 0x100,
+        CONTEXTMENUOPENING = AutoRecord,
+        KEYDOWN = AutoRecord,
         LBUTTONDOWN = 0x201,
         RBUTTONDOWN = 0x204,
         StepRecordText = DeputyServer.UIR_MSG_RECORD_STOP,
@@ -60,7 +61,8 @@ namespace ServerPlugins
             this.capSavePath = capSavePath;
             result = new JObject();
             result["ReqId"] = reqId;
-            result["Method"] = Enum.GetName(typeof(RecordCommands), command);
+            // Command 1 has several names, of which Enum.GetName may give any.
+            result["Method"] = command == (int)RecordCommands.AutoRecord ? nameof(RecordCommands.AutoRecord) : Enum.GetName(typeof(RecordCommands), command);
             actions = new List<string>();
         }
     }

@@ -58,15 +58,24 @@ namespace UIRobot.Tests
         }
 
         [Fact]
-        public void OnlyAContextMenuRequestRecordsARightClick()
+        public void AnAutoRecordRequestRecordsRightClicksAndKeys()
         {
-            var msg = new RecordMessage(new JValue(1), (int)RecordCommands.CONTEXTMENUOPENING, null);
+            var msg = new RecordMessage(new JValue(1), (int)RecordCommands.AutoRecord, null);
+            Assert.Equal("AutoRecord", (string)msg.result["Method"]);
             Assert.True(new Target().BuildRightClickRecord(ref msg));
             Assert.Equal("right_click", (string)msg.result["Action"]);
             Assert.Equal("element", (string)msg.result["Selector"]["wnd"]);
 
+            // A key record reads the modifiers through user32, which only Windows has: reaching
+            // it shows that the record is built.
+            msg = new RecordMessage(new JValue(1), (int)RecordCommands.AutoRecord, null);
+            bool built = false;
+            Exception error = Record.Exception(() => built = new Target().BuildKeyRecord(ref msg, 65));
+            Assert.True(built || error is EntryPointNotFoundException || error is DllNotFoundException, error?.ToString());
+
             msg = new RecordMessage(new JValue(1), (int)RecordCommands.LBUTTONDOWN, null);
             Assert.False(new Target().BuildRightClickRecord(ref msg));
+            Assert.False(new Target().BuildKeyRecord(ref msg, 65));
         }
     }
 }
