@@ -143,15 +143,20 @@ namespace UIRobotCore
             get
             {
                 IntPtr hwnd;
-                Marshal.ThrowExceptionForHR(WindowFromAccessibleObject(IAccessible, out hwnd));
-                return hwnd;
+                return WindowFromAccessibleObject(IAccessible, out hwnd) < 0 ? IntPtr.Zero : hwnd;
             }
         }
 
-        /// <summary>The same COM object and child, without asking the object for more.</summary>
+        /// <summary>
+        /// Whether the two stand for the same element, without a deep walk. oleacc hands out a new
+        /// proxy for each call, so besides the same object, the same child id, window, role and
+        /// location mean the same element.
+        /// </summary>
         public bool QuickEquals(SystemAccessibleObject other)
         {
-            return other != null && ChildID == other.ChildID && ReferenceEquals(IAccessible, other.IAccessible);
+            if (other == null || ChildID != other.ChildID) return false;
+            return ReferenceEquals(IAccessible, other.IAccessible)
+                || (Window == other.Window && RoleIndex == other.RoleIndex && Location == other.Location);
         }
 
         /// <summary>
