@@ -186,6 +186,9 @@ namespace WebBrowserPlugin
                 return true;
             lock (lockclient)
             {
+                // Another caller may have connected while this one waited for the lock.
+                if (Alive())
+                    return true;
                 // A socket that is no longer alive is discarded first, so only one live client
                 // ever receives replies.
                 if (wsclient != null)
@@ -270,13 +273,14 @@ namespace WebBrowserPlugin
                     MessageEventArgs e = (MessageEventArgs)evt as MessageEventArgs;
                     if(e!=null)
                     {
-                        msgproc(e.Data);
+                        try { msgproc(e.Data); } catch (Exception) { }
                     }
                 }
                 try
                 {
-                    // The caller may already have timed out and closed this handle, which is why
-                    // the exception is swallowed.
+                    // A reply that msgproc cannot read still wakes the caller. The caller may
+                    // already have timed out and closed this handle, which is why the exception
+                    // is swallowed.
                     wait.Set();
                 }
                 catch (Exception)
@@ -288,8 +292,8 @@ namespace WebBrowserPlugin
         }
         /// <summary>
         /// Waits for the reply, then closes the wait handle. A negative timeout means 120000 ms. If
-        /// the send fails, the handler registered for req is removed here, so it does not stay in
-        /// the list.
+        /// the send fails or no reply comes in time, the handler registered for req is removed
+        /// here, so it does not stay in the list.
         /// </summary>
         public void SendAndWaitEventHandler(string msg,string req,EventWaitHandle wait,int iTimeout)
         {
@@ -297,8 +301,6 @@ namespace WebBrowserPlugin
             {
                 try
                 {
-                    // After a timeout the handler stays registered until a reply with this uuid
-                    // arrives or the socket closes.
                     if (iTimeout < 0)
                         wait.WaitOne(120000);
                     else
@@ -310,6 +312,7 @@ namespace WebBrowserPlugin
                 }
                 finally
                 {
+                    RemoveMessageHandler(req);
                     wait.Close();
                 }
             }

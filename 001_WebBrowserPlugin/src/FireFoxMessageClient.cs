@@ -182,6 +182,8 @@ namespace WebBrowserPlugin
             if (Alive()) return true;
             lock (lockclient)
             {
+                // Another caller may have connected while this one waited for the lock.
+                if (Alive()) return true;
                 // Any previous socket is closed first so its events stop firing into this client.
                 if (this.wsclient != null)
                 {
@@ -267,12 +269,13 @@ namespace WebBrowserPlugin
                     MessageEventArgs msg = evt as MessageEventArgs;
                     if (msg != null)
                     {
-                        msgproc(msg.Data);
+                        try { msgproc(msg.Data); } catch (Exception) { }
                     } 
                    
                 }
-                // The handle may already be closed if the caller timed out. In that case the Set
-                // fails and the exception is swallowed.
+                // A reply that msgproc cannot read still wakes the caller. The handle may already
+                // be closed if the caller timed out. In that case the Set fails and the exception
+                // is swallowed.
                 try
                 {
                     wait.Set();
@@ -301,6 +304,7 @@ namespace WebBrowserPlugin
                 catch (Exception ex) { }
                 finally
                 {
+                    RemoveMessageHandler(req);
                     wait.Close();
                 }
             }
