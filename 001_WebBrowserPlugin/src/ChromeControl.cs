@@ -206,6 +206,7 @@ namespace WebBrowserPlugin
                                 newProcess.StartInfo.FileName += @"\chrome.exe";
 
                                 newProcess.Start();
+                                newProcess.Dispose();
                                 // Short pause after launch so the process can come up before the
                                 // polling loop below begins.
                                 Thread.Sleep(600);
@@ -216,6 +217,7 @@ namespace WebBrowserPlugin
                             {
                                 newProcess.StartInfo.FileName = sPath;
                                 newProcess.Start();
+                                newProcess.Dispose();
                                 Thread.Sleep(600);
                                 bStart = true;
                                 break;
@@ -1002,9 +1004,10 @@ namespace WebBrowserPlugin
                         JObject jTemp = new JObject();
                         for (int j = 0; j < aKeyValue.Length; j++)
                         {
-                            string[] aData = aKeyValue[j].Split('=');
-                            // Only pairs with exactly one "=" are kept, so a value that itself
-                            // contains "=" is dropped. For a repeated name, the last value wins.
+                            string[] aData = aKeyValue[j].Split(new char[] { '=' }, 2);
+                            // Each pair is split at its first "=", so a value may itself contain
+                            // "="; a piece with none is dropped. For a repeated name, the last
+                            // value wins.
                             if (aData != null && aData.Length == 2)
                             {
                                 jTemp[aData[0].Trim()] = (JToken)(aData[1]);

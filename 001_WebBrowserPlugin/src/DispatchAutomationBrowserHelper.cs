@@ -14,14 +14,13 @@ namespace WebBrowserPlugin
                 object service = null;
                 if (obj == null) return service;
 
-                Type objType = obj.GetType();
                 // A cast failure lands in the catch below and yields null, the same result as a
                 // null input.
                 IServiceProvider sp = (IServiceProvider)obj;
 
-                // The service id passed is the GUID of the object's runtime type, not a
-                // caller-supplied one.
-                Guid serviceGuid = objType.GUID;
+                // The interface id serves as the service id too, as a window is asked for its
+                // IHTMLWindow2.
+                Guid serviceGuid = riid;
                 sp.QueryService(ref serviceGuid, ref riid, out service);
 
                 return service;

@@ -854,14 +854,14 @@ namespace WebBrowserPlugin
                     string cookie = mainClient.GetElementAttr(tabId, "", "cookie");
                     if (cookie != null)
                     {
-                        // The document.cookie string is split on ';' and then '='. Any pair whose
-                        // value itself contains '=' is dropped, and values keep their original
-                        // spacing. For example, "a=1; b=x=y" gives {"a":"1"}.
+                        // The document.cookie string is split on ';' and then at the first '=',
+                        // and values keep their original spacing. For example, "a=1; b=x=y" gives
+                        // {"a":"1","b":"x=y"}.
                         var cks = cookie.Split(new char[] { ';' });
                         JObject joo = new JObject();
                         for (int i = 0; i < cks.Length; i++)
                         {
-                            var ss = cks[i].Split(new char[] { '=' });
+                            var ss = cks[i].Split(new char[] { '=' }, 2);
                             if (ss != null && ss.Length == 2)
                             {
                                 joo[ss[0].Trim()] = ss[1];

@@ -430,16 +430,19 @@ namespace WebBrowserPlugin
                 }
                 else {
                     // Version 8 and earlier describe the position as the first child followed by a
-                    // "+" chain. For the third child this gives ":first-child+TAG+TAG", built from
-                    // the tags of the siblings up to and including the element.
+                    // "+" chain. For the third child this gives "TAG:first-child+TAG+TAG#id.cls",
+                    // built from the tags of the siblings up to the element, which keeps its own
+                    // id, classes and attributes.
+                    string own = tagstr_w_id;
                     var child = (IHTMLElementCollection)_ele.parentElement.children;
                     for (int i = 0; i < child.length; i++) {
                         var z = (IHTMLElement)child.item(i, Type.Missing);
+                        string part = z == _ele ? own : z.tagName;
                         if (i == 0) {
-                            tagstr_w_id += ":first-child";
+                            tagstr_w_id = part + ":first-child";
                         }
                         else {
-                            tagstr_w_id += "+" + z.tagName; // ie8及以下不支持nth-of-type
+                            tagstr_w_id += "+" + part; // ie8及以下不支持nth-of-type
                         }
 
                         if (z == _ele) {

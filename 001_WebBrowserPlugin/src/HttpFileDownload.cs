@@ -49,13 +49,15 @@ namespace WebBrowserPlugin
             try {
                 Uri uri = new Uri(url);
                 if (uri.Scheme == "http" || uri.Scheme == "https") {
-                    int i = url.LastIndexOf('/');
+                    // The name is the last segment of the path alone, without query or fragment;
+                    // the Uri has already turned backslashes into slashes and removed dot segments.
+                    int i = uri.AbsolutePath.LastIndexOf('/');
                     if (i < 0) {
                         if (nt != null)
                             nt("url not valid", ERROR);
                         return false;
                     }
-                    remoteFileName = url.Substring(i + 1);
+                    remoteFileName = uri.AbsolutePath.Substring(i + 1);
                     if (string.IsNullOrEmpty(remoteFileName)) {
                         if (nt != null)
                             nt("can not get file name", ERROR);
@@ -81,7 +83,7 @@ namespace WebBrowserPlugin
 
             }
             else {
-                strTempfile = Path.GetDirectoryName(strFileName) + "\\" + Guid.NewGuid().ToString();
+                strTempfile = Path.GetDirectoryName(Path.GetFullPath(strFileName)) + "\\" + Guid.NewGuid().ToString();
             }
 
             FileStream FStream = null;

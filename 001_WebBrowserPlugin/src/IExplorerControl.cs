@@ -233,9 +233,8 @@ namespace WebBrowserPlugin
                         p.StartInfo.FileName = browser_path;
                     }
                 }
-                // The URL is passed unquoted, so a URL with spaces is split into separate
-                // arguments.
-                p.StartInfo.Arguments = url;
+                // The URL is quoted, so a URL or file path with spaces stays one argument.
+                p.StartInfo.Arguments = string.IsNullOrEmpty(url) ? "" : "\"" + url + "\"";
                 if (!string.IsNullOrEmpty(param)) {
                     p.StartInfo.Arguments += " " + param;
                 }
@@ -405,20 +404,25 @@ namespace WebBrowserPlugin
             object targetFrameName = "_self";
             object dummy1 = null;
             object dummy2 = null;
+            object oldDocument = browser.Document;
             browser.Navigate2(ref url, ref navBrowserBar, ref targetFrameName, ref dummy1, ref dummy2);
 
             if (!bWait)
                 return 0;
 
-            // Right after Navigate2, ReadyState may still read complete, so this loop can exit
-            // before the new load begins.
+            // Right after Navigate2, ReadyState may still read complete for the old page, so the
+            // loop ends only once the load has been seen to begin or a new document is complete.
+            bool started = false;
             while (DateTime.Now.Subtract(bt).TotalMilliseconds < iTimeOut) {
                 if (NativeMethods.IsStop())
                     return 0; // Process is closed by some reason
                 UdpLog.log("GoURL " + browser.ReadyState);
                 if (browser.ReadyState == tagREADYSTATE.READYSTATE_COMPLETE && !browser.Busy) {
-                    break;
+                    if (started || browser.Document != oldDocument)
+                        break;
                 }
+                else
+                    started = true;
                 System.Threading.Thread.Sleep(250);
             }
             return 0;
@@ -529,9 +533,9 @@ namespace WebBrowserPlugin
         }
 
         /// <summary>
-        /// Returns document.cookie as a flat JSON object. Pairs without exactly one '=' are
-        /// dropped, so a value containing '=' is lost. A later duplicate name overwrites an earlier
-        /// one. Values keep their spacing, and only names are trimmed.
+        /// Returns document.cookie as a flat JSON object. Each pair is split at its first '=', so
+        /// a value may itself contain '='; pairs without one are dropped. A later duplicate name
+        /// overwrites an earlier one. Values keep their spacing, and only names are trimmed.
         /// </summary>
         public static string GetCookies(string option)
         {
@@ -542,7 +546,7 @@ namespace WebBrowserPlugin
                         string[] cookies = doc2.cookie.Split(new char[] { ';' });
                         JObject jo = new JObject();
                         for (int i = 0; i < cookies.Length; ++i) {
-                            string[] str2 = cookies[i].Split(new char[] { '=' });
+                            string[] str2 = cookies[i].Split(new char[] { '=' }, 2);
                             if (str2 != null && str2.Length == 2) {
                                 jo[str2[0].Trim()] = str2[1];
                             }

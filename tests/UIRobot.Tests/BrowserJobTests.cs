@@ -223,10 +223,11 @@ namespace UIRobot.Tests
         public void CookiesSetAreRead(string type)
         {
             string web = OnPageA(type);
-            _browser.SetCookies(web, "{\"k\":\"v\",\"n\":2}");
+            _browser.SetCookies(web, "{\"k\":\"v\",\"n\":2,\"t\":\"YQ==\"}");
             var cookies = Newtonsoft.Json.Linq.JObject.Parse(_browser.GetCookies(web));
             Assert.Equal("v", (string)cookies["k"]);
             Assert.Equal("2", (string)cookies["n"]);
+            Assert.Equal("YQ==", (string)cookies["t"]);
         }
 
         [Theory, InlineData("chrome"), InlineData("firefox")]
@@ -277,6 +278,11 @@ namespace UIRobot.Tests
             string web = _browser.BindBrowser("chrome", 5000);
             _browser.Download(web, Url("f.txt"), file, true, 10000);
             Assert.Equal("downloaded content", File.ReadAllText(file));
+
+            // Into a folder, the file takes the URL's last path segment, without its query.
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            _browser.Download(web, Url("f.txt?v=2"), folder, true, 10000);
+            Assert.Equal(new[] { "f.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName));
         }
     }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -72,6 +74,56 @@ namespace UIRobot.Tests
             watch.Restart();
             Assert.Null(_browser.Bind("", "chrome", 100, "{\"bContinueOnError\":true,\"iDelayBefore\":20000}"));
             Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+        }
+    }
+
+    /// <summary>The selector IE's frame records carry, on the path that IE 8 and earlier take.</summary>
+    public class IECssSelectorTests
+    {
+        class Element : mshtml.IHTMLElement, mshtml.IHTMLElementCollection
+        {
+            readonly List<Element> _children = new List<Element>();
+            readonly Element _parent;
+
+            public Element(string tag, Element parent, string id = "", string classes = "")
+            {
+                tagName = tag;
+                _parent = parent;
+                this.id = id;
+                className = classes;
+                parent?._children.Add(this);
+            }
+
+            public string tagName { get; }
+            public string id { get; set; }
+            public string className { get; }
+            public mshtml.IHTMLElement parentElement => _parent;
+            public dynamic children => this;
+            public int length => _children.Count;
+            public dynamic item(object name = null, object index = null) => _children[(int)name];
+            public dynamic getAttribute(string strAttributeName, int lFlags = 0) => null;
+            public void setAttribute(string strAttributeName, object AttributeValue, int lFlags = 1) { }
+            public mshtml.IHTMLStyle style => null;
+            public int sourceIndex => 0;
+            public string innerText => "";
+            public string outerHTML => "";
+            public dynamic tags(object tagName) => null;
+            public IEnumerator GetEnumerator() => _children.GetEnumerator();
+        }
+
+        [Fact]
+        public void TheFirstChildKeepsItsOwnTagAndTheElementItsIdAndClasses()
+        {
+            var html = new Element("HTML", null);
+            new Element("HEAD", html);
+            var body = new Element("BODY", html);
+            new Element("P", body);
+            new Element("SPAN", body);
+            var target = new Element("DIV", body, "x", "a b");
+
+            string selector = null;
+            HtmlElementHelper.GetCssSelector(target, ref selector);
+            Assert.Equal("HTML > HEAD:first-child+BODY > P:first-child+SPAN+DIV#x.a.b", selector);
         }
     }
 }
