@@ -183,7 +183,7 @@ namespace ServerPlugins
 			_currentHandle = User32.WindowFromPhysicalPoint(x, y);
 			// GA_ROOT gives the top-level browser frame; the selector and process name come from
 			// that window, while element calls use the child handle under the cursor.
-			_mainWindowHandle = User32.GetAncestor(_currentHandle, 3/*GA_ROOT*/);
+			_mainWindowHandle = User32.GetAncestor(_currentHandle, 2/*GA_ROOT*/);
 			// The start point is passed as well, so the element lookup can take the drawn box into
 			// account and not just the point under the cursor.
 			_customId = BrowserIEObject.ElementCacheIdFromPoint(_currentHandle, x, y, _iStartX, _iStartY);
@@ -347,7 +347,8 @@ namespace ServerPlugins
 				User32.GetWindowThreadProcessId(_mainWindowHandle, out dwProcessId);
 				//浏览器客户端的文件名
 				var applicationFilePath = new System.Text.StringBuilder();
-				GetProcessFilePath(Process.GetProcessById(dwProcessId).Handle, applicationFilePath);
+				using (Process process = Process.GetProcessById(dwProcessId))
+					GetProcessFilePath(process.Handle, applicationFilePath);
 				return applicationFilePath.ToString();
 			}
 		}

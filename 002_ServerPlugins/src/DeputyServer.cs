@@ -1218,8 +1218,9 @@ namespace ServerPlugins
                     break;
                 }
                 IntPtr hParent = (IntPtr)q.Dequeue();
+                // With no enabled popup, GetWindow gives the window itself, which is not queued again.
                 IntPtr HChild = User32.GetWindow(hParent, (int)GW.ENABLEDPOPUP);
-                if (HChild != IntPtr.Zero)
+                if (HChild != IntPtr.Zero && HChild != hParent)
                 {
                     lchild.AddRange(DesktopObject.FindChildren(HChild, className, Name));
                     q.Enqueue(HChild);

@@ -355,9 +355,10 @@ namespace ServerPlugins
             string title = string.IsNullOrEmpty(Name) ? null : "^" + Regex.Escape(Name).Replace("\\*", ".*").Replace("\\?", ".");
 
             // 6u is GW_ENABLEDPOPUP. The enabled popup owned by hWnd is checked first and, if it
-            // matches, listed ahead of the children.
+            // matches, listed ahead of the children. With no such popup GetWindow gives hWnd
+            // itself, which is not its own child.
             IntPtr child = User32.GetWindow(hWnd, 6u);
-            if (child != IntPtr.Zero)
+            if (child != IntPtr.Zero && child != hWnd)
             {
                 StringBuilder lpszClassName = new StringBuilder(256);
                 User32.GetClassName(child, lpszClassName, 256);
@@ -1101,7 +1102,8 @@ namespace ServerPlugins
                     StringBuilder exePath = new StringBuilder();
                     // Process.Handle throws when the process cannot be opened, and the exception
                     // reaches the caller.
-                    GetProcessFilePath(Process.GetProcessById(pid).Handle, exePath);
+                    using (Process process = Process.GetProcessById(pid))
+                        GetProcessFilePath(process.Handle, exePath);
                     path = exePath.ToString();
                 }
                 return path;

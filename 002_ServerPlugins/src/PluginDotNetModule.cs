@@ -33,6 +33,8 @@ namespace ServerPlugins
             }
             catch (ReflectionTypeLoadException)
             {
+                // The loader reports the failure and leaves this module out.
+                throw;
             }
         }
 

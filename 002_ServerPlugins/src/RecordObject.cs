@@ -276,8 +276,8 @@ namespace ServerPlugins
 
                 int width = (int)regionRect.Width;
                 int height = (int)regionRect.Height;
-                Bitmap bitMap = new Bitmap(width, height);
-                Graphics gh = Graphics.FromImage(bitMap);
+                using Bitmap bitMap = new Bitmap(width, height);
+                using Graphics gh = Graphics.FromImage(bitMap);
 			    gh.CompositingQuality = CompositingQuality.HighQuality;
 
 				// The cache is read from the working directory, so the capture uses the saved
@@ -347,8 +347,10 @@ namespace ServerPlugins
                 // QueryDosDevice wants the bare drive name, such as "C:", without the trailing
                 // backslash.
                 QueryDosDevice(driver.Substring(0, 2), sb, sb.Capacity);
-                if (strDosPath.StartsWith(sb.ToString())) {
-                    sbPath.Append(strDosPath.Replace(sb.ToString(), driver.Substring(0, 2)));
+                // The device must be followed by a backslash, so volume 1 does not take volume 10's
+                // paths.
+                if (sb.Length > 0 && strDosPath.StartsWith(sb.ToString() + "\\")) {
+                    sbPath.Append(driver.Substring(0, 2) + strDosPath.Substring(sb.Length));
                     break;
                 }
             }

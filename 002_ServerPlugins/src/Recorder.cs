@@ -74,6 +74,14 @@ namespace ServerPlugins
             catch (Exception e)
             {
                 Console.WriteLine("{0}", e);
+                // The client gets the same error reply as for a request that cannot be read; on
+                // this worker thread a closed session must not end the process.
+                JObject rmsg = new JObject();
+                rmsg["ReqId"] = 65535;
+                rmsg["Method"] = "unknow";
+                rmsg["Status"] = 1;
+                rmsg["Action"] = "error";
+                try { Send(JsonConvert.SerializeObject(rmsg)); } catch (Exception) { }
             }
         }
         protected override void OnMessage(MessageEventArgs e)

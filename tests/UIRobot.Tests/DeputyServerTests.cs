@@ -118,6 +118,10 @@ namespace UIRobot.Tests
             Assert.Equal(65535, (int)reply["ReqId"]);
             Assert.Equal("error", (string)reply["Action"]);
 
+            // So does a scrape request without its arguments, which fails on the worker thread.
+            reply = Ask("{\"Method\":\"GetHtmlTableInfo\",\"ReqId\":10}");
+            Assert.Equal("error", (string)reply["Action"]);
+
             // A recording request while one runs is refused as busy.
             DeputyServer.Instance.OnRecordBegin();
             reply = Ask("{\"Method\":\"AutoRecord\",\"ReqId\":9}");
