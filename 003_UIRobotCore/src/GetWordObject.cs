@@ -34,13 +34,14 @@ namespace UIRobotCore
                     Logger.Instance.D("GetWordObject", "clear getword");
                     try
                     {
-                        // Leftover GetWord_x64 processes are killed before launching; errors here
-                        // are ignored so startup still proceeds.
+                        // Leftover GetWord_x64 processes are killed before launching; errors here,
+                        // such as a process that has already exited, are ignored so the others
+                        // are still killed and startup still proceeds.
                         foreach (Process ps in Process.GetProcesses())
                         {
                             if (ps.ProcessName == "GetWord_x64")
                             {
-                                ps.Kill();
+                                try { ps.Kill(); } catch (Exception) { }
                             }
                         }
 
@@ -50,6 +51,7 @@ namespace UIRobotCore
 
                     }
                     Logger.Instance.D("GetWordObject", "create getword process");
+                    _process?.Dispose();
                     _process = new System.Diagnostics.Process();
                     try
                     {
@@ -80,6 +82,7 @@ namespace UIRobotCore
             Logger.Instance.D("GetWordObject", "mutex=" + mutex);
             if (mutex != null)
             {
+                using (mutex)
                 using (var mmf = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting("eltaren_getword_ipc"))
                 {
                     // Request layout under the mutex: int32 command, int32 byte count, then the
@@ -188,6 +191,7 @@ namespace UIRobotCore
                     // bCreate is false so disposing never launches a new helper just to send
                     // command 0.
                     Invoke(0, "#", false);
+                    _process.Dispose();
                     _process = null;
                 }
             }

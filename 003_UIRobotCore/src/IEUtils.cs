@@ -290,12 +290,13 @@ namespace UIRobotCore
         }
 
         /// <summary>
-        /// Two elements count as the same when their sourceIndex, their position in document order,
-        /// is equal. This only holds for elements of the same document.
+        /// Two elements count as the same when they belong to the same document and their
+        /// sourceIndex, their position in document order, is equal; a frame's document counts its
+        /// own source indexes.
         /// </summary>
         internal static bool CompareHtmlElement(IHTMLElement obj1, IHTMLElement obj2)
         {
-            return (obj1.sourceIndex == obj2.sourceIndex);
+            return (obj1.sourceIndex == obj2.sourceIndex && obj1.document == obj2.document);
         }
 
         /// <summary>
@@ -611,6 +612,7 @@ namespace UIRobotCore
             int si2 = 0;
             int ss1, ss2;
             int star = -1;
+            int starText = 0;
             bool mark = false;
             bool res = true;
             if (string.IsNullOrEmpty(s1) || string.IsNullOrEmpty(s2))
@@ -632,22 +634,17 @@ namespace UIRobotCore
                 {
                     while(unwild[++si1] == '*');
                     star = si1;
+                    starText = si2;
                     mark = true;
                 }
                 if (mark)
                 {
                     if (!MatchChars(unwild[si1], strval[si2]))
                     {
-                        if (si1 == star)
-                        {
-                            ++si2;
-                        }
-                        else
-                        {
-                            // On a mismatch after a star, the pattern goes back to just after the
-                            // star. The text position is not moved back.
-                            si1 = star;
-                        }
+                        // On a mismatch after a star, the pattern goes back to just after the
+                        // star, and the text to one past where that attempt began.
+                        si1 = star;
+                        si2 = ++starText;
                     }
                     else
                     {

@@ -21,6 +21,7 @@ namespace mshtml
         string innerText { get; }
         string outerHTML { get; }
         dynamic children { get; }
+        object document { get; }
     }
 
     [ComImport, Guid("3050F434-98B5-11CF-BB82-00AA00BDCE0B"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]

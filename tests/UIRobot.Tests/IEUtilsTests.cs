@@ -18,6 +18,7 @@ namespace UIRobot.Tests
             public IHTMLStyle style { get; set; }
             public int sourceIndex { get; set; }
             public dynamic children { get; set; }
+            public object document { get; set; }
             public System.Collections.Generic.Dictionary<string, object> Attributes = new System.Collections.Generic.Dictionary<string, object>();
             public dynamic getAttribute(string name, int flags = 0) => Attributes.TryGetValue(name, out var v) ? v : null;
             public void setAttribute(string name, object value, int flags = 1) => Attributes[name] = value;

@@ -107,6 +107,7 @@ namespace UIRobot.Tests
             public int sourceIndex => 0;
             public string innerText => "";
             public string outerHTML => "";
+            public object document => null;
             public dynamic tags(object tagName) => null;
             public IEnumerator GetEnumerator() => _children.GetEnumerator();
         }
