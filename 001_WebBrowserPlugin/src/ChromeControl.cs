@@ -1010,7 +1010,7 @@ namespace WebBrowserPlugin
                             // value wins.
                             if (aData != null && aData.Length == 2)
                             {
-                                jTemp[aData[0].Trim()] = (JToken)(aData[1]);
+                                jTemp[aData[0].Trim()] = aData[1];
                             }
                         }
 
@@ -1323,18 +1323,18 @@ namespace WebBrowserPlugin
                     // Scroll offsets are read from document.documentElement by two separate script
                     // calls. A null result counts as 0.
                     String funcScriptLeft = "function(ele, input, tabId){return document.documentElement.scrollLeft}";
-                    value = (JValue)mainClient.ExecuteScript(tabId, "", funcScriptLeft, (JToken)"");
+                    value = (JValue)mainClient.ExecuteScript(tabId, "", funcScriptLeft, "");
                     int nLeft = 0;
                     if (value != null) nLeft = System.Convert.ToInt32(value.Value);
 
                     String funcScriptTop = "function(ele, input, tabId){return document.documentElement.scrollTop}";
-                    value = (JValue)mainClient.ExecuteScript(tabId, "", funcScriptTop, (JToken)"");
+                    value = (JValue)mainClient.ExecuteScript(tabId, "", funcScriptTop, "");
                     int nTop = 0;
                     if (value != null) nTop = System.Convert.ToInt32(value.Value);
 
                     JObject joRet = new JObject();
-                    joRet["ScrollLeft"] = (JToken)nLeft;
-                    joRet["ScrollTop"] = (JToken)nTop;
+                    joRet["ScrollLeft"] = nLeft;
+                    joRet["ScrollTop"] = nTop;
 
                     return joRet.ToString();
                 }
@@ -1386,10 +1386,10 @@ namespace WebBrowserPlugin
                     // Values are passed to the script as strings, and the script assigns them to
                     // scrollLeft and scrollTop directly.
                     String funcScriptLeft = "function(ele, input, tabId){document.documentElement.scrollLeft = input}";
-                    mainClient.ExecuteScript(tabId, "", funcScriptLeft, (JToken)(nLeft.ToString()));
+                    mainClient.ExecuteScript(tabId, "", funcScriptLeft, nLeft.ToString());
 
                     String funcScriptTop = "function(ele, input, tabId){document.documentElement.scrollTop = input}";
-                    mainClient.ExecuteScript(tabId, "", funcScriptTop, (JToken)(nTop.ToString()));
+                    mainClient.ExecuteScript(tabId, "", funcScriptTop, nTop.ToString());
 
                     return;
                 }
@@ -1423,7 +1423,7 @@ namespace WebBrowserPlugin
                     // sScript is passed as the function source, with an empty element id and empty
                     // input. A null result is treated as a script error, so a script that returns
                     // nothing may also throw.
-                    object result = mainClient.ExecuteScript(tabId, "", sScript, (JToken)"");
+                    object result = mainClient.ExecuteScript(tabId, "", sScript, "");
                     if (result != null)
                     {
                         return result.ToString();

@@ -224,8 +224,7 @@ namespace WebBrowserPlugin
                 // makes JObject.Parse throw inside this event handler.
                 wsclient.OnMessage += (object sender, MessageEventArgs evt) =>
                 {
-                    MessageEventArgs e = (MessageEventArgs)evt;
-                    JObject result = JObject.Parse(e.Data);
+                    JObject result = JObject.Parse(evt.Data);
                     if(result!=null && result.HasValues)
                     {
                         string uuid = result.Value<string>("uuid");
@@ -270,7 +269,7 @@ namespace WebBrowserPlugin
                 if(evt is MessageEventArgs)
                 {
                     
-                    MessageEventArgs e = (MessageEventArgs)evt as MessageEventArgs;
+                    MessageEventArgs e = evt as MessageEventArgs;
                     if(e!=null)
                     {
                         try { msgproc(e.Data); } catch (Exception) { }

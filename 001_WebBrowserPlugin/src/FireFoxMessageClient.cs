@@ -221,8 +221,7 @@ namespace WebBrowserPlugin
                 // request is answered at most once. Replies with no matching handler are dropped.
                 this.wsclient.OnMessage += (object sender, MessageEventArgs evt) =>
                 {
-                    MessageEventArgs msg = evt as MessageEventArgs;
-                    JObject j = JObject.Parse(msg.Data);
+                    JObject j = JObject.Parse(evt.Data);
                     if (j != null && j.HasValues)
                     {
                         String uuid = j.Value<String>("uuid");

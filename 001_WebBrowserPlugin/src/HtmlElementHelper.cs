@@ -487,7 +487,7 @@ namespace WebBrowserPlugin
             for (int i = 0; i < jarr.Count; i++) {
                 JObject o = (JObject)jarr[i];
                 if (o != null && o["index"] != null) {
-                    int index = (int)o.Value<int>("index");
+                    int index = o.Value<int>("index");
                     if (resultDoc.frames != null && index < resultDoc.frames.length) {
                         IHTMLDocument2 doc = null;
                         var win = (IHTMLWindow2)resultDoc.frames.item(index);

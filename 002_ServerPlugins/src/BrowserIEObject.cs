@@ -183,7 +183,7 @@ namespace ServerPlugins
 			_currentHandle = User32.WindowFromPhysicalPoint(x, y);
 			// GA_ROOT gives the top-level browser frame; the selector and process name come from
 			// that window, while element calls use the child handle under the cursor.
-			_mainWindowHandle = User32.GetAncestor(_currentHandle, 2/*GA_ROOT*/);
+			_mainWindowHandle = User32.GetAncestor(_currentHandle, (int)GetAncestorFlags.GetRoot);
 			// The start point is passed as well, so the element lookup can take the drawn box into
 			// account and not just the point under the cursor.
 			_customId = BrowserIEObject.ElementCacheIdFromPoint(_currentHandle, x, y, _iStartX, _iStartY);

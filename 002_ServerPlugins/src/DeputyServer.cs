@@ -302,9 +302,9 @@ namespace ServerPlugins
 
                     if (bResult)
                     {
-                        // Command 1 is streamed as a non-final output and the message stays at the
+                        // AutoRecord is streamed as a non-final output and the message stays at the
                         // head of the queue.
-                        if (msg.command == 1)
+                        if (msg.command == (int)RecordCommands.AutoRecord)
                         {
                             if (null != _outputs)
                             {
@@ -345,7 +345,7 @@ namespace ServerPlugins
                             // from the waiting thread.
                             _msgq.Dequeue();
                         }
-                        else if (msg.command == 1537)
+                        else if (msg.command == (int)RecordCommands.StepRecordScreenRect)
                         {
                             JObject dataResult = msg.result;
                             JObject dataResultExt = dataResult.Value<JObject>("Ext");
@@ -426,7 +426,7 @@ namespace ServerPlugins
                             bResult = deskObj.BuildRightClickRecord(ref msg);
                         }
                     }
-                    if (bResult && msg.command == 1)
+                    if (bResult && msg.command == (int)RecordCommands.AutoRecord)
                     {
                         if (null != _outputs)
                         {
@@ -468,7 +468,7 @@ namespace ServerPlugins
                             bResult = deskObj.BuildKeyRecord(ref msg, k);
                         }
                     }
-                    if (bResult && msg.command == 1)
+                    if (bResult && msg.command == (int)RecordCommands.AutoRecord)
                     {
                         if (null != _outputs)
                         {
@@ -727,7 +727,7 @@ namespace ServerPlugins
             msg.result["Action"] = "data_scrap";
             // Status starts at 1001 and is overwritten as each step fails or succeeds; 0 means
             // success.
-            msg.result["Status"] = (int)1001;
+            msg.result["Status"] = 1001;
 
             //check IE
             if (sample1["wnd"].ToString().IndexOf("IEFrame") != -1)
@@ -751,13 +751,13 @@ namespace ServerPlugins
             string elementCachedId = _pluginModules[pm_idx].ElementCacheIdFromSelector(hWnd, JsonConvert.SerializeObject(sample1));
             if (string.IsNullOrEmpty(elementCachedId))
             {
-                msg.result["Status"] = (int)1001;
+                msg.result["Status"] = 1001;
                 return false;
             }
             string chosenElementCachedId = _pluginModules[pm_idx].ElementCacheIdFromSelector(hWnd, JsonConvert.SerializeObject(sample2));
             if (string.IsNullOrEmpty(chosenElementCachedId))
             {
-                msg.result["Status"] = (int)1002;
+                msg.result["Status"] = 1002;
                 return false;
             }
             string strRet = _pluginModules[pm_idx].OnFindExtractPattern(hWnd, elementCachedId, chosenElementCachedId);
@@ -773,7 +773,7 @@ namespace ServerPlugins
                     extData["itemSelector"] = jResult["itemSelector"];
                     msg.result["Selector"] = JObject.Parse(selector);
                     msg.result["Ext"] = extData;
-                    msg.result["Status"] = (int)0;
+                    msg.result["Status"] = 0;
                     return true;
                 }
                 else
@@ -787,7 +787,7 @@ namespace ServerPlugins
             }
             else
             {
-                msg.result["Status"] = (int)1007;
+                msg.result["Status"] = 1007;
             }
             return false;
         }
@@ -795,10 +795,10 @@ namespace ServerPlugins
         public bool OnGetTableInfo(ref RecordMessage msg, JObject tableElement)
         {
             msg.result["Action"] = "data_scrap";
-            msg.result["Status"] = (int)1;
+            msg.result["Status"] = 1;
 
             //check IE
-            if (((JObject)tableElement)["wnd"].ToString().IndexOf("IEFrame") != -1)
+            if (tableElement["wnd"].ToString().IndexOf("IEFrame") != -1)
             {
                 BrowserIEObject.OnGetHtmlTableInfo(ref msg, tableElement);
                 // The browser path fills msg itself but still returns false.
@@ -817,10 +817,10 @@ namespace ServerPlugins
             if (pm_idx < 0)
             {
                 //.net window
-                if (((JObject)tableElement)["wnd"].ToString().IndexOf("DataGridView") != -1
+                if (tableElement["wnd"].ToString().IndexOf("DataGridView") != -1
                     || (tableElement["ctrl"] != null && tableElement["ctrl"].ToString().IndexOf("ROLE_SYSTEM_TABLE") != -1))
                 {
-                    JObject dupSelector= ((JObject)tableElement.DeepClone())as JObject;
+                    JObject dupSelector= (JObject)tableElement.DeepClone();
                     if (dupSelector["ctrl"] != null)
                     {
                         JArray jctrls = (dupSelector["ctrl"]) as JArray;
@@ -842,7 +842,7 @@ namespace ServerPlugins
 
                     msg.result["Selector"] = dupSelector;
                     msg.result["Ext"] = ext;
-                    msg.result["Status"] = (int)0;
+                    msg.result["Status"] = 0;
                     return true;
                 }
                 else
@@ -864,7 +864,7 @@ namespace ServerPlugins
                     JObject extData = new JObject();
                     msg.result["Selector"] = JObject.Parse(newSelector);
                     msg.result["Ext"] = extData;
-                    msg.result["Status"] = (int)0;
+                    msg.result["Status"] = 0;
                 }
             }
             return true;
@@ -873,7 +873,7 @@ namespace ServerPlugins
         public bool OnExtractDataByPattern(ref RecordMessage msg, JObject Root, int ExtractTable, JArray Columns)
         {
             msg.result["Action"] = "data_scrap";
-            msg.result["Status"] = (int)1;
+            msg.result["Status"] = 1;
 
             //check IE
             if (Root["wnd"].ToString().IndexOf("IEFrame") != -1)
@@ -922,7 +922,7 @@ namespace ServerPlugins
                     JObject extData = new JObject();
                     extData["data"] = data;
                     msg.result["Ext"] = extData;
-                    msg.result["Status"] = (int)0;
+                    msg.result["Status"] = 0;
                 }
                 // Returns false even when a table was read; callers must check Status rather than
                 // the return value.
@@ -955,7 +955,7 @@ namespace ServerPlugins
                     JObject extData = new JObject();
                     extData["data"] = jResult["data"];
                     msg.result["Ext"] = extData;
-                    msg.result["Status"] = (int)0;
+                    msg.result["Status"] = 0;
                     return true;
                 }
             }

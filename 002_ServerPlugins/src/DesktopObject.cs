@@ -354,10 +354,10 @@ namespace ServerPlugins
             string cls = "^" + Regex.Escape(className).Replace("\\*", ".*").Replace("\\?", ".");
             string title = string.IsNullOrEmpty(Name) ? null : "^" + Regex.Escape(Name).Replace("\\*", ".*").Replace("\\?", ".");
 
-            // 6u is GW_ENABLEDPOPUP. The enabled popup owned by hWnd is checked first and, if it
-            // matches, listed ahead of the children. With no such popup GetWindow gives hWnd
-            // itself, which is not its own child.
-            IntPtr child = User32.GetWindow(hWnd, 6u);
+            // The enabled popup owned by hWnd is checked first and, if it matches, listed ahead of
+            // the children. With no such popup GetWindow gives hWnd itself, which is not its own
+            // child.
+            IntPtr child = User32.GetWindow(hWnd, (int)GW.ENABLEDPOPUP);
             if (child != IntPtr.Zero && child != hWnd)
             {
                 StringBuilder lpszClassName = new StringBuilder(256);
@@ -389,9 +389,8 @@ namespace ServerPlugins
             }
             else
             {
-                // 5u is GW_CHILD and 2u is GW_HWNDNEXT, so this walks the direct children in
-                // z-order, topmost first.
-                for (IntPtr next = User32.GetWindow(hWnd, 5u); next != IntPtr.Zero; next = User32.GetWindow(next, 2u))
+                // This walks the direct children in z-order, topmost first.
+                for (IntPtr next = User32.GetWindow(hWnd, (int)GW.CHILD); next != IntPtr.Zero; next = User32.GetWindow(next, (int)GW.HWNDNEXT))
                 {
                     StringBuilder lpszClassName = new StringBuilder(256);
                     User32.GetClassName(next, lpszClassName, 256);
@@ -423,14 +422,14 @@ namespace ServerPlugins
             while (pending.Any())
             {
                 IntPtr parent = pending.Dequeue();
-                IntPtr child = User32.GetWindow(parent, 6u);
+                IntPtr child = User32.GetWindow(parent, (int)GW.ENABLEDPOPUP);
 
                 if (child != IntPtr.Zero)
                 {
                     items.AddRange(FindChildren(child, className, Name));
                     pending.Enqueue(child);
                 }
-                for (IntPtr next = User32.GetWindow(parent, 5u); next != IntPtr.Zero; next = User32.GetWindow(next, 2u))
+                for (IntPtr next = User32.GetWindow(parent, (int)GW.CHILD); next != IntPtr.Zero; next = User32.GetWindow(next, (int)GW.HWNDNEXT))
                 {
                     items.AddRange(FindChildren(next, className, Name));
                     pending.Enqueue(next);
@@ -497,10 +496,10 @@ namespace ServerPlugins
                 try
                 {
                     Marshal.StructureToPtr(pt, phwnd, true);
-                    // GetAncestor 2 is GA_ROOT. EnumChildWindows visits every descendant of that
-                    // top-level window, not only direct children, so a smaller overlapping window
-                    // under the point can replace the one WindowFromPhysicalPoint returned.
-                    User32.EnumChildWindows(User32.GetAncestor(outer, 2),
+                    // EnumChildWindows visits every descendant of the top-level window, not only
+                    // direct children, so a smaller overlapping window under the point can replace
+                    // the one WindowFromPhysicalPoint returned.
+                    User32.EnumChildWindows(User32.GetAncestor(outer, (int)GetAncestorFlags.GetRoot),
                                    new User32.EnumWindowsCallBack(EnumBestChildProc),
                                    phwnd);
                 }
@@ -519,12 +518,12 @@ namespace ServerPlugins
             _currentHandle = _hWndBest;
 
             // 获取当前探针探拾获取到的最外层窗口
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (int)GetAncestorFlags.GetRootOwner);
             // 获取的最外层窗口不可见
             if (!User32.IsWindowVisible(_mainWindowHandle))
             {
                 Console.WriteLine("Main window invisible,switch root.");
-                _mainWindowHandle = User32.GetAncestor(_currentHandle, 2);
+                _mainWindowHandle = User32.GetAncestor(_currentHandle, (int)GetAncestorFlags.GetRoot);
             }
 
             SystemAccessibleObject winObj = SystemAccessibleObject.FromWindow(_currentHandle, AccessibleObjectID.OBJID_WINDOW);

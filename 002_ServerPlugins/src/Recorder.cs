@@ -77,7 +77,7 @@ namespace ServerPlugins
                 // The client gets the same error reply as for a request that cannot be read; on
                 // this worker thread a closed session must not end the process.
                 JObject rmsg = new JObject();
-                rmsg["ReqId"] = 65535;
+                rmsg["ReqId"] = DeputyServer.QUIT_DEFAULT_ID;
                 rmsg["Method"] = "unknow";
                 rmsg["Status"] = 1;
                 rmsg["Action"] = "error";
@@ -114,7 +114,7 @@ namespace ServerPlugins
                 if (RecMethod == default(RecordCommands))
                 {
                     DeputyServer.Instance._outputs -= new OutputEventHandler(OnOutputEvent);
-                    User32.PostThreadMessage(DeputyServer.Instance._nThreadId, 0x500, 0, 0);
+                    User32.PostThreadMessage(DeputyServer.Instance._nThreadId, DeputyServer.UIR_MSG_RECORD_STOP, 0, 0);
                 }
                 else if (RecMethod == RecordCommands.Language)
                 {
@@ -132,7 +132,7 @@ namespace ServerPlugins
                         if (System.IO.Path.GetFileNameWithoutExtension(dirs[i]).Equals((string)langs[0], StringComparison.OrdinalIgnoreCase))
                         {
                             rappLanguage["Status"] = 0;
-                            User32.PostThreadMessage(DeputyServer.Instance._nThreadId, 0x530, i, 0);
+                            User32.PostThreadMessage(DeputyServer.Instance._nThreadId, DeputyServer.UIR_MSG_LANG_SWITCH, i, 0);
                             break;
                         }
                     }
@@ -187,39 +187,39 @@ namespace ServerPlugins
                     }
                     else if (RecMethod == RecordCommands.StepRecordOCR || RecMethod == RecordCommands.StepRecordOCR)
                     {
-                        iRecordStatus = 0x11;//0x11 = 17 - Follow window mode
+                        iRecordStatus = DeputyServer.CONFIG_HIGH_TOPWINDOW_ONLY | DeputyServer.CONFIG_MOUSE_HOOK;// Follow window mode
                     }
                     else if (RecMethod == RecordCommands.StepRecordScreenRect)
                     {
-                        iRecordStatus = 0x21;//0x21 = 33 - Follow window mode and draw selection
+                        iRecordStatus = DeputyServer.CONFIG_HIGH_SCREEN_ONLY | DeputyServer.CONFIG_MOUSE_HOOK;// Follow window mode and draw selection
                     }
                     else if (RecMethod == RecordCommands.StepRecordImage)
                     {
                         Thread.Sleep(50);
 
-                        iRecordStatus = 0x9;//0x9 = 9 - Disable window hook
+                        iRecordStatus = DeputyServer.CONFIG_CREATE_MASK | DeputyServer.CONFIG_MOUSE_HOOK;// Disable window hook
                     }
                     else if (RecMethod == RecordCommands.StepRecordWindow)
                     {
-                        iRecordStatus = 0x11;
+                        iRecordStatus = DeputyServer.CONFIG_HIGH_TOPWINDOW_ONLY | DeputyServer.CONFIG_MOUSE_HOOK;
                     }
-                    else //0x3 = 3 Normal record
+                    else // Normal record
                     {
-                        iRecordStatus = 0x3;
+                        iRecordStatus = DeputyServer.CONFIG_MOUSE_HOOK | DeputyServer.CONFIG_KEY_HOOK;
                         if (bTransparent)
                         {
-                            iRecordStatus |= 0x4;//0x3 | 0x4 = 7 transparent ruler
+                            iRecordStatus |= DeputyServer.CONFIG_EVENT_TRANSPARENT;// transparent ruler
                         }
                     }
-                    User32.PostThreadMessage(DeputyServer.Instance._nThreadId, 0x501, iRecordStatus, 0);
+                    User32.PostThreadMessage(DeputyServer.Instance._nThreadId, DeputyServer.UIR_MSG_RECORD_START, iRecordStatus, 0);
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("JSON parse error.{0}", ex);
-                Logger.Instance.E(CLASS_NAME, ex.Message, 205, @"E:\dev\VS2015\Deputy20190920ok\Plugins\Recorder.cs");
+                Logger.Instance.E(CLASS_NAME, ex.Message);
                 JObject rmsg = new JObject();
-                rmsg["ReqId"] = 65535;
+                rmsg["ReqId"] = DeputyServer.QUIT_DEFAULT_ID;
                 rmsg["Method"] = "unknow";
                 rmsg["Status"] = 1;
                 rmsg["Action"] = "error";
@@ -251,7 +251,7 @@ namespace ServerPlugins
             if (bExitAfterOut == true)
             {
                 DeputyServer.Instance._outputs -= new OutputEventHandler(OnOutputEvent);
-                User32.PostThreadMessage(DeputyServer.Instance._nThreadId, 0x500, 0, 0);
+                User32.PostThreadMessage(DeputyServer.Instance._nThreadId, DeputyServer.UIR_MSG_RECORD_STOP, 0, 0);
             }
         }
     }
