@@ -677,8 +677,8 @@ namespace ServerPlugins
 			var asm = System.Reflection.Assembly.GetExecutingAssembly();
 			// Embedded resource names are the default namespace plus folder plus file name, so
 			// OnDataScrapPort.js must be built as an embedded resource in the scripts folder.
-			string contet = string.Format("ServerPlugins.scripts.{0}", fileName);
-			using (var stream = asm.GetManifestResourceStream(contet))
+			string resourceName = string.Format("ServerPlugins.scripts.{0}", fileName);
+			using (var stream = asm.GetManifestResourceStream(resourceName))
 			{
 				if (stream == null)
 				{

@@ -103,7 +103,7 @@ namespace ServerPlugins
         }
         /// <summary>
         /// Builds the accessibility path from iAcc upward, innermost first. The walk ends at an
-        /// ancestor in another window, at one with role 9 (ROLE_SYSTEM_WINDOW), or when reading
+        /// ancestor in another window, at one with role ROLE_SYSTEM_WINDOW, or when reading
         /// Parent throws.
         /// </summary>
         private static List<ControlDescription> GetControlAttrList(IntPtr hWnd, SystemAccessibleObject iAcc)
@@ -125,7 +125,7 @@ namespace ServerPlugins
                     {
                         break;
                     }
-                    if (parent == null || cur.Window != parent.Window || parent.RoleIndex == 9)
+                    if (parent == null || cur.Window != parent.Window || parent.RoleIndex == (uint)AccRoles.ROLE_SYSTEM_WINDOW)
                         break;
                     object role;
                     string autoId, name, text;
@@ -133,7 +133,7 @@ namespace ServerPlugins
                     // Describes the last kept element relative to this parent without computing an
                     // index (calcIndex 0). An element that has an automation id is identified by
                     // it alone.
-                    AAElementGetIdWapper(hWnd, parent.IAccessible, alive_parents.Last().IAccessible, alive_parents.Last().ChildID, 0,
+                    AAElementGetIdWrapper(hWnd, parent.IAccessible, alive_parents.Last().IAccessible, alive_parents.Last().ChildID, 0,
                         out role, out autoId, out name, out text, out index);
                     if (!string.IsNullOrEmpty(autoId))
                     {
@@ -151,7 +151,7 @@ namespace ServerPlugins
                         // Without an automation id, the named parent is used and an index is
                         // computed (calcIndex 1). A negative index, or an unnamed parent, leaves
                         // the element to be described against the next ancestor up.
-                        AAElementGetIdWapper(hWnd, parent.IAccessible, alive_parents.Last().IAccessible, alive_parents.Last().ChildID, 1,
+                        AAElementGetIdWrapper(hWnd, parent.IAccessible, alive_parents.Last().IAccessible, alive_parents.Last().ChildID, 1,
                                 out role, out autoId, out name, out text, out index);
                         if (index >= 0)
                         {
@@ -174,7 +174,7 @@ namespace ServerPlugins
                 int index = 0;
                 // The topmost kept element is described with no parent. A negative index here
                 // discards the whole path, so the selector gets no "ctrl" part.
-                AAElementGetIdWapper(hWnd, null, alive_parents.Last().IAccessible, alive_parents.Last().ChildID, 1,
+                AAElementGetIdWrapper(hWnd, null, alive_parents.Last().IAccessible, alive_parents.Last().ChildID, 1,
                         out role, out autoId, out name, out text, out index);
                 if (index < 0)
                 {
@@ -531,7 +531,7 @@ namespace ServerPlugins
             Accessibility.IAccessible ppAcc = null;
             object pChild = null;
             int pLeft = 0, pTop = 0, pWidth = 0, pHeight = 0;
-            AAElementFromPointWapper(_currentHandle, pt.x, pt.y, 3, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
+            AAElementFromPointWrapper(_currentHandle, pt.x, pt.y, (int)NAVRELATION.NAVCHILD, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
             SystemAccessibleObject curAcc = null;
 
             // ppAcc 发散查找得到的候选 AA元素
@@ -555,7 +555,7 @@ namespace ServerPlugins
                         // Compares the raw pair with the client object through the native stub. A
                         // result of 0 means different, so the element is kept as an accessibility
                         // target.
-                        AAElementAreEqualWapper(_currentHandle, ppAcc, pChild, clientObj.IAccessible, clientObj.ChildID, out result);
+                        AAElementAreEqualWrapper(_currentHandle, ppAcc, pChild, clientObj.IAccessible, clientObj.ChildID, out result);
                         if (result == 0)
                             isEqual = false;
                     }
@@ -866,7 +866,7 @@ namespace ServerPlugins
                     if (_accObject != null)
                     {
                         string items = null;
-                        AAElementGetAllItemsWapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out items);
+                        AAElementGetAllItemsWrapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out items);
                         // The native call returns JSON text. Anything of 2 characters or fewer,
                         // such as "[]", is skipped.
                         if (!string.IsNullOrEmpty(items) && items.Length > 2)
@@ -1134,30 +1134,30 @@ namespace ServerPlugins
         /// <summary>
         /// Thin wrappers over ieport.dll that return the native status code unchanged.
         /// </summary>
-        int AAElementFromPointWapper(IntPtr hWnd, int x, int y, int findMode, out Accessibility.IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
+        int AAElementFromPointWrapper(IntPtr hWnd, int x, int y, int findMode, out Accessibility.IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
             return AAElementFromPointStub(hWnd, x, y, findMode, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
         }
-        static int AAElementGetIdWapper(IntPtr hWnd, Accessibility.IAccessible pParent, Accessibility.IAccessible pAcc, object vChild, int calcIndex, out object pRole, out string pAutoId, out string pName, out string pText, out int pIndex)
+        static int AAElementGetIdWrapper(IntPtr hWnd, Accessibility.IAccessible pParent, Accessibility.IAccessible pAcc, object vChild, int calcIndex, out object pRole, out string pAutoId, out string pName, out string pText, out int pIndex)
         {
             return AAElementGetIdStub(hWnd, pParent, pAcc, vChild, calcIndex, out pRole, out pAutoId, out pName, out pText, out pIndex);
         }
 
-        internal static int AAElementFindByIdWapper(IntPtr hWnd, Accessibility.IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out Accessibility.IAccessible ppAcc, out object pChild)
+        internal static int AAElementFindByIdWrapper(IntPtr hWnd, Accessibility.IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out Accessibility.IAccessible ppAcc, out object pChild)
         {
             return AAElementFindByIdStub(hWnd, pParent, vRole, sAutoId, sName, sText, index, out ppAcc, out pChild);
         }
 
-        static int AAElementAreEqualWapper(IntPtr hWnd, Accessibility.IAccessible pAcc1, object vChild1, Accessibility.IAccessible pAcc2, object vChild2, out int pBEQ)
+        static int AAElementAreEqualWrapper(IntPtr hWnd, Accessibility.IAccessible pAcc1, object vChild1, Accessibility.IAccessible pAcc2, object vChild2, out int pBEQ)
         {
             return AAElementAreEqualStub(hWnd, pAcc1, vChild1, pAcc2, vChild2, out pBEQ);
         }
 
-        static int AAElementGetAllItemsWapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, out string items)
+        static int AAElementGetAllItemsWrapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, out string items)
         {
             return AAElementGetAllItemsStub(hWnd, pAcc, vChild, out items);
         }
-        static int AAElementSelectItemsWapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, string items, int iMode)
+        static int AAElementSelectItemsWrapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, string items, int iMode)
         {
             return AAElementSelectItemsStub(hWnd, pAcc, vChild, items, iMode);
         }

@@ -312,8 +312,8 @@ namespace UIRobotCore
                 IHTMLFramesCollection2 frames = (IHTMLFramesCollection2)pDocument.frames;
                 for (int i = 0; i < frames.length; i++)
                 {
-                    object frmOckect = i;
-                    GetDocumentListSafe(SystemAccessibleObject.GetDocumentFromWindow((IHTMLWindow2)frames.item(ref frmOckect)), docs);
+                    object frameIndex = i;
+                    GetDocumentListSafe(SystemAccessibleObject.GetDocumentFromWindow((IHTMLWindow2)frames.item(ref frameIndex)), docs);
                 }
             }
             catch (Exception e)

@@ -873,7 +873,7 @@ namespace WebBrowserPlugin
             bool bsuc = false;
             Task t = new Task(() =>
             {
-                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
+                bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
             t.Start();
 
@@ -907,7 +907,7 @@ namespace WebBrowserPlugin
                 if (tabId > 0)
                 {
                     // The outer HTML of the root document element is returned.
-                    String rootId = mainClient.GetRootDocment(tabId);
+                    String rootId = mainClient.GetRootDocument(tabId);
 
                     return mainClient.GetElementAttr(tabId, rootId, "outerhtml");
                 }

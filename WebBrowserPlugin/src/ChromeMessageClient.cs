@@ -451,7 +451,7 @@ namespace WebBrowserPlugin
         /// <summary>
         /// Identifies the document root by the css-selector "HTML" with an empty tag name.
         /// </summary>
-        public string GetRootDocment(int tabid)
+        public string GetRootDocument(int tabid)
         {
             JObject jobj = new JObject();
             jobj["css-selector"] = "HTML";

@@ -462,7 +462,7 @@ namespace WebBrowserPlugin
         /// <summary>
         /// Looks up the HTML element of the tab by CSS selector with the default index and timeout.
         /// </summary>
-        public String GetRootDocment(int tabid)
+        public String GetRootDocument(int tabid)
         {
             JObject aA = new JObject();
             aA["css-selector"] = "HTML";

@@ -763,7 +763,7 @@ namespace WebBrowserPlugin
             bool bsuc = false;
             var t = new Task(() =>
             {
-                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
+                bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
             t.Start();
             if (bSync)
@@ -794,7 +794,7 @@ namespace WebBrowserPlugin
                 int tabId = mainClient.GetActiveTab();
                 if (tabId > 0)
                 {
-                    var root = mainClient.GetRootDocment(tabId);
+                    var root = mainClient.GetRootDocument(tabId);
                     return mainClient.GetElementAttr(tabId, root, "outerhtml");
                 }
                 shouldReturn = "can not get firefox active tabid";

@@ -33,7 +33,7 @@ namespace WebBrowserPlugin
         /// the file name. Progress, errors and completion are reported through nt with a state of
         /// DOWNLOADING, ERROR or COMPLETE. Returns true only after the move succeeds.
         /// </summary>
-        public static bool DeownloadFile(string strFileName, string url, notify nt)
+        public static bool DownloadFile(string strFileName, string url, notify nt)
         {
             if (string.IsNullOrEmpty(strFileName)) {
                 if (nt != null)

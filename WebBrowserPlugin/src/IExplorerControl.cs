@@ -475,7 +475,7 @@ namespace WebBrowserPlugin
 
             bool bsuc = false;
             Task t = new Task(() => {
-                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
+                bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
             t.Start();
 

@@ -46,13 +46,13 @@ namespace WebBrowserPlugin
             try {
                 Guid pguiCatID = System.Guid.Empty;
                 int cNames = 1;
-                string[] rgRames = { funname };
+                string[] rgNames = { funname };
                 int invalidInt = 0;
                 int[] rgDispId = { invalidInt };
                 IDispatch dispatch = (IDispatch)doc2.Script;
                 // Any throw, such as an unknown name, counts as absent and leads to the
                 // IDispatchEx attempt.
-                dispatch.GetIDsOfNames(ref pguiCatID, rgRames, cNames, 0x00000800, rgDispId);
+                dispatch.GetIDsOfNames(ref pguiCatID, rgNames, cNames, 0x00000800, rgDispId);
             } catch (Exception) {
                 exist = false;
             }
