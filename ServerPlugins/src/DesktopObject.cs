@@ -422,9 +422,10 @@ namespace ServerPlugins
             while (pending.Any())
             {
                 IntPtr parent = pending.Dequeue();
+                // With no enabled popup, GetWindow gives the window itself, which is not queued again.
                 IntPtr child = User32.GetWindow(parent, (int)GW.ENABLEDPOPUP);
 
-                if (child != IntPtr.Zero)
+                if (child != IntPtr.Zero && child != parent)
                 {
                     items.AddRange(FindChildren(child, className, Name));
                     pending.Enqueue(child);
